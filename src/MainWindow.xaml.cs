@@ -781,9 +781,9 @@ namespace Garlanix
                 // User can't do anything here, let's exit
                 Log("MainWindow", "Error creating Calbelia directories", BreadcrumbLevel.Error);
                 Sentry.CaptureMessage("Error creating Calbelia directories! Force quiting the app...", SentryLevel.Fatal);
-                // Quit only queues shutdown, so construction continues past this point, and later
-                // steps may still run with a null resources directory.
+                // Quit only queues shutdown, so construction stops here.
                 Quit();
+                return;
             }
 
             try
@@ -817,11 +817,10 @@ namespace Garlanix
             var cmd_admin_args = FormatAdminCommandLineParams(commands);
             Log("MainWindow", "Admin command line arguments: " + cmd_admin_args);
             var cmd_args = commands.Split(' ');
-            // These flags use substring matching on the whole lowercased command line, not token
-            // matching.
-            m_adminInstall = commands.Contains("admin");
-            m_skipKeysSync = commands.Contains("no-keys-sync-on-install");
-            m_isUninstall = commands.Contains("uninstall");
+            // These flags are read as tokens of the lowercased command line.
+            m_adminInstall = CmdContainsParam(commands, "admin");
+            m_skipKeysSync = CmdContainsParam(commands, "no-keys-sync-on-install");
+            m_isUninstall = CmdContainsParam(commands, "uninstall");
 
             Log("MainWindow", "Reading command line arguments: " + Environment.CommandLine);
 
@@ -1638,6 +1637,7 @@ namespace Garlanix
                 }
                 else
                 {
+                    m_state = State.EULA;
                     ShowStartupUI();
                 }
             }
@@ -1714,6 +1714,7 @@ namespace Garlanix
                     Quit();
                     break;
                 case State.LEGACY_INSTALLED:
+                case State.ERROR_INIT:
                     Quit();
                     break;
                 case State.ERROR_DOWNLOAD:
@@ -2648,7 +2649,6 @@ namespace Garlanix
             switch (error_code)
             {
                 case 2:
-                case 7:
                 case 8:
                 case 9:
                 case 600:
@@ -2659,6 +2659,7 @@ namespace Garlanix
                 case 1:
                 case 3:
                 case 6:
+                case 7:
                     tmpString = Strings.Get(STRING.INSTALLER_ERROR_NETWORK);
                     break;
                 case 5:
@@ -2849,10 +2850,8 @@ namespace Garlanix
             if (DoesUpdaterExists())
             {
                 success = false;
-                // The launch is queued on the dispatcher, but the code returns synchronously
-                // below. When this runs on the UI thread, success is still false when it is
-                // checked, because the queued work has not run yet.
-                this.Dispatcher.BeginInvoke((Action)(() =>
+                // The launch runs on the dispatcher before success is checked below.
+                this.Dispatcher.Invoke((Action)(() =>
                 {
                     try
                     {
