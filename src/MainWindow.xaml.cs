@@ -734,8 +734,10 @@ namespace Garlanix
             result += (installAppMode ? " --admin" : "");
             result += (installMSOfficePlugin ? " --install-msoffice-plugins" : "");
             result += (installAdobePlugin ? " --install-adobe-plugins" : "");
+            // The log path is quoted, because the default one in the user's temp folder may hold
+            // a space. Quotes that came with the path on the command line are not doubled.
             if (enableLogging)
-                result += " --log " + loggingPath;
+                result += " --log \"" + loggingPath.Trim('"') + "\"";
 
             return result;
         }
@@ -1239,8 +1241,16 @@ namespace Garlanix
         private void InitializeLanguage(string cultureString)
         {
             Log("InitializeLanguage", cultureString + "");
-            var culture = new System.Globalization.CultureInfo(cultureString);
-            App.systemDefaultCulture = culture;
+            // An unknown culture name keeps the system's culture.
+            try
+            {
+                var culture = new System.Globalization.CultureInfo(cultureString);
+                App.systemDefaultCulture = culture;
+            }
+            catch (System.Globalization.CultureNotFoundException e)
+            {
+                Log("InitializeLanguage", "Unknown culture: " + e.Message, BreadcrumbLevel.Warning);
+            }
         }
         private void SetFontAccordingToLanguage()
         {
@@ -2869,10 +2879,11 @@ namespace Garlanix
                         };
 
                         // The temp path is passed only when its parent directory already exists.
-                        // The updater is never pointed at a location whose parent is missing.
+                        // The updater is never pointed at a location whose parent is missing. It
+                        // is quoted, because the user's temp folder may hold a space.
                         if (!string.IsNullOrEmpty(m_uninstall_temp_path) && System.IO.Directory.Exists(System.IO.Path.GetDirectoryName(m_uninstall_temp_path)))
                         {
-                            startInfo.Arguments += " --temp-path=" + m_uninstall_temp_path;
+                            startInfo.Arguments += " --temp-path=\"" + m_uninstall_temp_path + "\"";
                         }
                         // The admin uninstall argument from --uninstall-event= is added only for
                         // an uninstall started from the command line with "admin" present in it.
