@@ -330,7 +330,7 @@ namespace Garlanix
 
             foreach (var p in pList)
             {
-                bool canReadEx = false;
+                bool pathMatches = false;
                 try
                 {
                     var exeFilePath = p.MainModule.FileName;
@@ -338,9 +338,9 @@ namespace Garlanix
                     {
                         // Each candidate path is compared with the running module path,
                         // case-insensitively, and a process is killed on the first match.
-                        canReadEx = fullPath.IndexOf(exeFilePath, 0, StringComparison.CurrentCultureIgnoreCase) >= 0;
+                        pathMatches = fullPath.IndexOf(exeFilePath, 0, StringComparison.CurrentCultureIgnoreCase) >= 0;
 
-                        if (canReadEx)
+                        if (pathMatches)
                         {
                             p.Kill();
                             break;
@@ -540,8 +540,8 @@ namespace Garlanix
             // were lowercased earlier, the path is lowercase too. A trailing "log" with nothing
             // after it gives an empty path.
             var logging_path_idx = Array.FindIndex(cmd_args, s => {
-                var tmp = s.Trim(new char[] { '-', '/' });
-                return tmp.Equals("log", StringComparison.OrdinalIgnoreCase);
+                var paramName = s.Trim(new char[] { '-', '/' });
+                return paramName.Equals("log", StringComparison.OrdinalIgnoreCase);
                 });
             if (logging_path_idx >= 0)
             {
@@ -2031,12 +2031,12 @@ namespace Garlanix
 
             string descriptionText = Strings.Get(STRING.INSTALLER_DESCRIPTION_INCOMPATIBLE_OPTIONS_VERSION);
             var splitText = descriptionText.Split(new string[] { Strings.Get(STRING.INSTALLER_OPTIONS_LINK_TEXT) }, StringSplitOptions.RemoveEmptyEntries);
-            var privacyPolicyLink = new Hyperlink(new Run(Strings.Get(STRING.INSTALLER_OPTIONS_LINK_TEXT)));
-            privacyPolicyLink.NavigateUri = new Uri(Strings.Get(STRING.INSTALLER_OPTIONS_LINK_URL));
-            StylizeLinkText(ref privacyPolicyLink, useDarkMode);
+            var optionsLink = new Hyperlink(new Run(Strings.Get(STRING.INSTALLER_OPTIONS_LINK_TEXT)));
+            optionsLink.NavigateUri = new Uri(Strings.Get(STRING.INSTALLER_OPTIONS_LINK_URL));
+            StylizeLinkText(ref optionsLink, useDarkMode);
             LegacySoftwareDescription.Inlines.Clear();
             LegacySoftwareDescription.Inlines.Add(new TextBlock { Text = splitText[0] });
-            LegacySoftwareDescription.Inlines.Add(privacyPolicyLink);
+            LegacySoftwareDescription.Inlines.Add(optionsLink);
             if (splitText.Length > 1)
             {
                 LegacySoftwareDescription.Inlines.Add(new TextBlock { Text = splitText[1] });
@@ -2262,17 +2262,17 @@ namespace Garlanix
             return new BitmapImage(new Uri(@"pack://application:,,,/" + assembly.GetName().Name + ";component/" + pathInApplication, UriKind.Absolute));
         }
 
-        private void UpdateProgressImage(int m_deviceSlideshowNextIndex)
+        private void UpdateProgressImage(int imageIndex)
         {
             // The bar color follows the same index as the slideshow image, so both arrays need
             // _numberOfDeviceImages entries.
-            ProgressBar.Background = new System.Windows.Media.SolidColorBrush(m_progressBarColors[m_deviceSlideshowNextIndex]);
+            ProgressBar.Background = new System.Windows.Media.SolidColorBrush(m_progressBarColors[imageIndex]);
 
             // The fade starts only when the index changes. FadeOutStoryboard_Completed then swaps
             // the image and fades it back in.
-            if (m_deviceSlideshowCurrentIndex != m_deviceSlideshowNextIndex)
+            if (m_deviceSlideshowCurrentIndex != imageIndex)
             {
-                m_deviceSlideshowCurrentIndex = m_deviceSlideshowNextIndex;
+                m_deviceSlideshowCurrentIndex = imageIndex;
                 var fadeOutStoryboard = this.FindResource("FadeOutStoryboard") as Storyboard;
                 if (fadeOutStoryboard != null)
                 {
@@ -2365,12 +2365,12 @@ namespace Garlanix
 
         private string CreateExcludedDepotsList()
         {
-            string tmp = string.Empty;
+            string excludedDepots = string.Empty;
             if (m_exclude_lps_depot)
             {
-                tmp = "garlanix_plugin_service,";
+                excludedDepots = "garlanix_plugin_service,";
             }
-            return tmp;
+            return excludedDepots;
         }
 
         private void LoadLocally()
@@ -2653,7 +2653,7 @@ namespace Garlanix
 
         private string GetErrorMessageText(int error_code)
         {
-            string tmpString;
+            string messageText;
             // The pipeline error codes fall into three groups: initialization, network and write.
             // Any other code shows the generic message.
             switch (error_code)
@@ -2664,23 +2664,23 @@ namespace Garlanix
                 case 600:
                 case 601:
                 case 602:
-                    tmpString = Strings.Get(STRING.INSTALLER_ERROR_INITIALIZE);
+                    messageText = Strings.Get(STRING.INSTALLER_ERROR_INITIALIZE);
                     break;
                 case 1:
                 case 3:
                 case 6:
                 case 7:
-                    tmpString = Strings.Get(STRING.INSTALLER_ERROR_NETWORK);
+                    messageText = Strings.Get(STRING.INSTALLER_ERROR_NETWORK);
                     break;
                 case 5:
-                    tmpString = Strings.Get(STRING.INSTALLER_ERROR_WRITE);
+                    messageText = Strings.Get(STRING.INSTALLER_ERROR_WRITE);
                     break;
                 default:
-                    tmpString = Strings.Get(STRING.INSTALLER_ERROR_GENERIC);
+                    messageText = Strings.Get(STRING.INSTALLER_ERROR_GENERIC);
                     break;
             }
-            Log("GetErrorMessageText", tmpString);
-            return tmpString;
+            Log("GetErrorMessageText", messageText);
+            return messageText;
         }
 
         private string m_installerArgument = null;
