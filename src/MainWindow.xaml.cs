@@ -1758,7 +1758,7 @@ namespace Garlanix
                 m_deviceSlideshowArray[i] = LoadBitmapFromResource(imageResourcePath);
             }
 
-            m_progressBarColors = new Color[5]{
+            m_progressBarColors = new Color[_numberOfDeviceImages]{
                 new Color() { A = 255, B = 252, G = 184, R = 0 },
                 new Color() { A = 255, B = 208, G = 234, R = 0 },
                 new Color() { A = 255, B = 250, G = 78, R = 129 },
