@@ -2449,7 +2449,7 @@ namespace Garlanix
                     m_installerExternalHelper.destroy();
                 }
 
-                // Step 4: Initialize the Garlanix Installer
+                // Initialize the Garlanix Installer
                 Log("Download", "Creating shared dll's pipeline");
                 m_installerExternalHelper.prepare_updater_folder(false);
                 m_installerExternalHelper.create(CUSTOM_PIPELINE_APP, CUSTOM_MINIMUM_OS);
@@ -2464,7 +2464,7 @@ namespace Garlanix
                     if (m_state == State.ERROR || m_state == State.ERROR_DOWNLOAD)
                         return;
 
-                    // Step 6: Actions to take when a new state is arrive, take into account arrivals in different threads
+                    // Actions to take when a new state is arrive, take into account arrivals in different threads
                     switch (state)
                     {
                         case (int) Pipeline.States.STATE_DOWNLOAD_AVAILABLE:
@@ -2706,7 +2706,6 @@ namespace Garlanix
             }
             else
             {
-                // Step 6.2.1 (install): Install phase
                 Log("Install", "Update installing with args:" + m_installerArgument);
                 // Exit code 0 is set only when the updater launched. A failed launch leaves
                 // App.exitCode at whatever value it already had.
